@@ -103,7 +103,7 @@ namespace SnsrTest
                 if (channel.Name.Equals("AccelX"))
                 {
                     // Data file name
-                    string mseedFileName = MseedFileName + "\\" + MseedFileName + "_AccelX.mseed";
+                    string mseedFileName = Path.Combine(MseedFileName, MseedFileName + "_AccelX.mseed");
 
                     // Convert variable
                     double[] data = new double[channel.Data.Count];
@@ -121,7 +121,7 @@ namespace SnsrTest
                 else if (channel.Name.Equals("AccelY"))
                 {
                     // Data file name
-                    string mseedFileName = MseedFileName + "\\" + MseedFileName + "_AccelY.mseed";
+                    string mseedFileName = Path.Combine(MseedFileName, MseedFileName + "_AccelY.mseed");
 
                     // Convert variable
                     double[] data = new double[channel.Data.Count];
@@ -139,7 +139,7 @@ namespace SnsrTest
                 else if (channel.Name.Equals("AccelZ"))
                 {
                     // Data file name
-                    string mseedFileName = MseedFileName + "\\" + MseedFileName + "_AccelZ.mseed";
+                    string mseedFileName = Path.Combine(MseedFileName, MseedFileName + "_AccelZ.mseed");
 
                     // Convert variable
                     double[] data = new double[channel.Data.Count];
