@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SnsrTest.Tests
 {
-    // Runs the built SnsrTest as a user does: a child process in a temporary working folder
+    // Runs the built SnsrTest as a user does: a child process in a temporary working folder, with an absolute output folder and German dates
     public class SnsrTestTests : IDisposable
     {
         private const string AccelFiles = "out_AccelX.mseed,out_AccelY.mseed,out_AccelZ.mseed";
@@ -38,8 +38,8 @@ namespace SnsrTest.Tests
 
         private int Run(string answer, string recording)
         {
-            string[] args = { Path.Combine(AppContext.BaseDirectory, "SnsrTest.dll"), recording, "out" };
-            ProcessStartInfo start = new ProcessStartInfo("dotnet", args) { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
+            string[] args = { Path.Combine(AppContext.BaseDirectory, "SnsrTest.dll"), recording, Path.Combine(folder, "out") };
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", args) { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true, Environment = { ["LANG"] = "de_DE.UTF-8" } };
             using Process process = Process.Start(start);
             process.StandardInput.WriteLine(answer);
             process.StandardInput.Close();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -103,7 +104,7 @@ namespace SnsrTest
                 if (channel.Name.Equals("AccelX"))
                 {
                     // Data file name
-                    string mseedFileName = Path.Combine(MseedFileName, MseedFileName + "_AccelX.mseed");
+                    string mseedFileName = Path.Combine(MseedFileName, Path.GetFileName(MseedFileName) + "_AccelX.mseed");
 
                     // Convert variable
                     double[] data = new double[channel.Data.Count];
@@ -115,13 +116,13 @@ namespace SnsrTest
                     }
 
                     // Call CreateSnsrBlock including sensor number, filename, and directory
-                    CreateSnsrBlock(SerialNum, mseedFileName, MseedFileName, channel.Name, channel.SampleRate, channel.Data.Count, channel.TimeStamp.ToString("MM/dd/yyyy HH:mm:ss.ffffff"), ChannelInd++, data);
+                    CreateSnsrBlock(SerialNum, mseedFileName, MseedFileName, channel.Name, channel.SampleRate, channel.Data.Count, channel.TimeStamp.ToString("MM/dd/yyyy HH:mm:ss.ffffff", CultureInfo.InvariantCulture), ChannelInd++, data);
                 }
                 // A - Y mseed datasets
                 else if (channel.Name.Equals("AccelY"))
                 {
                     // Data file name
-                    string mseedFileName = Path.Combine(MseedFileName, MseedFileName + "_AccelY.mseed");
+                    string mseedFileName = Path.Combine(MseedFileName, Path.GetFileName(MseedFileName) + "_AccelY.mseed");
 
                     // Convert variable
                     double[] data = new double[channel.Data.Count];
@@ -133,13 +134,13 @@ namespace SnsrTest
                     }
 
                     // Call CreateSnsrBlock including sensor number, filename, and directory
-                    CreateSnsrBlock(SerialNum, mseedFileName, MseedFileName, channel.Name, channel.SampleRate, channel.Data.Count, channel.TimeStamp.ToString("MM/dd/yyyy HH:mm:ss.ffffff"), ChannelInd++, data);
+                    CreateSnsrBlock(SerialNum, mseedFileName, MseedFileName, channel.Name, channel.SampleRate, channel.Data.Count, channel.TimeStamp.ToString("MM/dd/yyyy HH:mm:ss.ffffff", CultureInfo.InvariantCulture), ChannelInd++, data);
                 }
                 // A - Z mseed datasets
                 else if (channel.Name.Equals("AccelZ"))
                 {
                     // Data file name
-                    string mseedFileName = Path.Combine(MseedFileName, MseedFileName + "_AccelZ.mseed");
+                    string mseedFileName = Path.Combine(MseedFileName, Path.GetFileName(MseedFileName) + "_AccelZ.mseed");
 
                     // Convert variable
                     double[] data = new double[channel.Data.Count];
@@ -151,7 +152,7 @@ namespace SnsrTest
                     }
 
                     // Call CreateSnsrBlock including sensor number, filename, and directory
-                    CreateSnsrBlock(SerialNum, mseedFileName, MseedFileName, channel.Name, channel.SampleRate, channel.Data.Count, channel.TimeStamp.ToString("MM/dd/yyyy HH:mm:ss.ffffff"), ChannelInd++, data);
+                    CreateSnsrBlock(SerialNum, mseedFileName, MseedFileName, channel.Name, channel.SampleRate, channel.Data.Count, channel.TimeStamp.ToString("MM/dd/yyyy HH:mm:ss.ffffff", CultureInfo.InvariantCulture), ChannelInd++, data);
                 }
 
             }
