@@ -7,18 +7,18 @@ static void WriteRecord(char *record, int length, void *file)
     fwrite(record, 1, length, (FILE *)file);
 }
 
-// Appends Data to the miniSEED file MseedDirectory (the file path; MseedFileName is the output folder)
-void CreateSnsrBlock(const char *DeviceName, const char *MseedDirectory, const char *MseedFileName, const char *Name,
+// Appends Data to the miniSEED file MseedFileName
+void CreateSnsrBlock(const char *DeviceName, const char *MseedFileName, const char *MseedFolder, const char *Name,
                      double Samplerate, int DataCount, const char *timeStamp, int Channel, double *Data)
 {
     int month, day, year, hour, minute, second, usec, yday;
     struct blkt_1001_s b1001 = {0};
-    FILE *file = fopen(MseedDirectory, "ab");
+    FILE *file = fopen(MseedFileName, "ab");
     MSRecord *msr = msr_init(NULL);
 
     if (file == NULL || msr == NULL || sscanf(timeStamp, "%d/%d/%d %d:%d:%d.%d", &month, &day, &year, &hour, &minute, &second, &usec) != 7)
     {
-        fprintf(stderr, "Converter: cannot write %s\n", MseedDirectory);
+        fprintf(stderr, "Converter: cannot write %s\n", MseedFileName);
     }
     else
     {

@@ -11,7 +11,7 @@ namespace SnsrTest
     class SnsrTest
     {
         [DllImport("Converter.dll", EntryPoint = "CreateSnsrBlock", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void CreateSnsrBlock(string DeviceName, string MseedDirectory, string MseedFileName, string Name, double Samplerate, int DataCount, string timeStamp, int Channel, double[] Data);
+        public static extern void CreateSnsrBlock(string DeviceName, string MseedFileName, string MseedFolder, string Name, double Samplerate, int DataCount, string timeStamp, int Channel, double[] Data);
 
         static void Main(string[] args)
         {
@@ -56,7 +56,7 @@ namespace SnsrTest
             }
         }
 
-        private static void Dump(string SnsrFileName, string MseedFileName)
+        private static void Dump(string SnsrFileName, string MseedFolder)
         {
             // Iterate through file
             SnsrFileReader sfr = new SnsrFileReader();
@@ -72,7 +72,7 @@ namespace SnsrTest
                     Console.WriteLine("** SnsrBlock({0})", bIndex++);
                     Console.WriteLine("********************************************************************************");
 
-                    Console.WriteLine("{0}\n", DetailDump(block, MseedFileName));
+                    Console.WriteLine("{0}\n", DetailDump(block, MseedFolder));
 
                     block = sfr.ReadBlock();
                 }
@@ -83,7 +83,7 @@ namespace SnsrTest
             }
         }
 
-        private static string DetailDump(SnsrBlock block, string MseedFileName)
+        private static string DetailDump(SnsrBlock block, string MseedFolder)
         {
             StringBuilder sb = new StringBuilder();
             string SerialNum = "";
@@ -104,7 +104,7 @@ namespace SnsrTest
                 if (channel.Name.Equals("AccelX"))
                 {
                     // Data file name
-                    string mseedFileName = Path.Combine(MseedFileName, Path.GetFileName(MseedFileName) + "_AccelX.mseed");
+                    string mseedFileName = Path.Combine(MseedFolder, Path.GetFileName(MseedFolder) + "_AccelX.mseed");
 
                     // Convert variable
                     double[] data = new double[channel.Data.Count];
@@ -116,13 +116,13 @@ namespace SnsrTest
                     }
 
                     // Call CreateSnsrBlock including sensor number, filename, and directory
-                    CreateSnsrBlock(SerialNum, mseedFileName, MseedFileName, channel.Name, channel.SampleRate, channel.Data.Count, channel.TimeStamp.ToString("MM/dd/yyyy HH:mm:ss.ffffff", CultureInfo.InvariantCulture), ChannelInd++, data);
+                    CreateSnsrBlock(SerialNum, mseedFileName, MseedFolder, channel.Name, channel.SampleRate, channel.Data.Count, channel.TimeStamp.ToString("MM/dd/yyyy HH:mm:ss.ffffff", CultureInfo.InvariantCulture), ChannelInd++, data);
                 }
                 // A - Y mseed datasets
                 else if (channel.Name.Equals("AccelY"))
                 {
                     // Data file name
-                    string mseedFileName = Path.Combine(MseedFileName, Path.GetFileName(MseedFileName) + "_AccelY.mseed");
+                    string mseedFileName = Path.Combine(MseedFolder, Path.GetFileName(MseedFolder) + "_AccelY.mseed");
 
                     // Convert variable
                     double[] data = new double[channel.Data.Count];
@@ -134,13 +134,13 @@ namespace SnsrTest
                     }
 
                     // Call CreateSnsrBlock including sensor number, filename, and directory
-                    CreateSnsrBlock(SerialNum, mseedFileName, MseedFileName, channel.Name, channel.SampleRate, channel.Data.Count, channel.TimeStamp.ToString("MM/dd/yyyy HH:mm:ss.ffffff", CultureInfo.InvariantCulture), ChannelInd++, data);
+                    CreateSnsrBlock(SerialNum, mseedFileName, MseedFolder, channel.Name, channel.SampleRate, channel.Data.Count, channel.TimeStamp.ToString("MM/dd/yyyy HH:mm:ss.ffffff", CultureInfo.InvariantCulture), ChannelInd++, data);
                 }
                 // A - Z mseed datasets
                 else if (channel.Name.Equals("AccelZ"))
                 {
                     // Data file name
-                    string mseedFileName = Path.Combine(MseedFileName, Path.GetFileName(MseedFileName) + "_AccelZ.mseed");
+                    string mseedFileName = Path.Combine(MseedFolder, Path.GetFileName(MseedFolder) + "_AccelZ.mseed");
 
                     // Convert variable
                     double[] data = new double[channel.Data.Count];
@@ -152,7 +152,7 @@ namespace SnsrTest
                     }
 
                     // Call CreateSnsrBlock including sensor number, filename, and directory
-                    CreateSnsrBlock(SerialNum, mseedFileName, MseedFileName, channel.Name, channel.SampleRate, channel.Data.Count, channel.TimeStamp.ToString("MM/dd/yyyy HH:mm:ss.ffffff", CultureInfo.InvariantCulture), ChannelInd++, data);
+                    CreateSnsrBlock(SerialNum, mseedFileName, MseedFolder, channel.Name, channel.SampleRate, channel.Data.Count, channel.TimeStamp.ToString("MM/dd/yyyy HH:mm:ss.ffffff", CultureInfo.InvariantCulture), ChannelInd++, data);
                 }
 
             }
