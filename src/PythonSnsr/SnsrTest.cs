@@ -17,10 +17,9 @@ namespace SnsrTest
         {
 
             string snsrFile = args[0];
-            string mseedFolder = args[1];
 
             // Output folder name
-            string mseedFileName = mseedFolder;
+            string mseedFolder = args[1];
 
             // Parameter validation
             if (!File.Exists(snsrFile))
@@ -31,15 +30,15 @@ namespace SnsrTest
             }
             
             // Replacing directory if it exists
-            if (Directory.Exists(mseedFileName))
+            if (Directory.Exists(mseedFolder))
             {
-                Console.WriteLine("Directory {0} already exists. Would you like to replace it? (y/n)", mseedFileName);
+                Console.WriteLine("Directory {0} already exists. Would you like to replace it? (y/n)", mseedFolder);
                 string answer = Console.ReadLine();
 
                 if (answer == "y") 
                 {
-                    Directory.Delete(mseedFileName, true);
-                    Directory.CreateDirectory(mseedFileName);
+                    Directory.Delete(mseedFolder, true);
+                    Directory.CreateDirectory(mseedFolder);
                     Dump(snsrFile, mseedFolder);
                 }
                 else
@@ -51,7 +50,7 @@ namespace SnsrTest
             else
             {
                 // Dump the information to a file
-                Directory.CreateDirectory(mseedFileName);
+                Directory.CreateDirectory(mseedFolder);
                 Dump(snsrFile, mseedFolder);
             }
         }
